@@ -342,6 +342,16 @@ namespace Main.Rendering.LiquidDrops
                 LiquidDropsCountBuffer = new ComputeBuffer(1, 4);
                 RemainingCountBuffer = new ComputeBuffer(1, 4);
 
+                // Every source's kernels reach the shared buffers through these globals.
+                Shader.SetGlobalBuffer(Id_ParticleWorldPosBuffer, ParticleWorldPosBuffer);
+                Shader.SetGlobalBuffer(Id_ParticleWorldNormalBuffer, ParticleWorldNormalBuffer);
+                Shader.SetGlobalBuffer(Id_ParticleWorldRadiusBuffer, ParticleWorldRadiusBuffer);
+                Shader.SetGlobalBuffer(Id_ParticleCollisionBuffer, ParticleCollisionBuffer);
+                Shader.SetGlobalBuffer(Id_LiquidDropsCountBuffer, LiquidDropsCountBuffer);
+                Shader.SetGlobalBuffer(Id_ReadOnly_LiquidDropsCountBuffer, LiquidDropsCountBuffer);
+                Shader.SetGlobalBuffer(Id_RemainingDropsCountBuffer, RemainingCountBuffer);
+                Shader.SetGlobalBuffer(Id_ReadOnly_RemainingDropsCountBuffer, RemainingCountBuffer);
+
                 RenegerateMeshBuffers(BufferSizeCount, ref generatedMesh, out GraphicsBuffer vertexBuffer, out GraphicsBuffer indexBuffer);
                 MeshVertexBuffer = vertexBuffer;
                 MeshIndexBuffer = indexBuffer;
@@ -922,8 +932,10 @@ namespace Main.Rendering.LiquidDrops
 
             decalTempTexture1_1024?.Release();
             decalTempTexture2_1024?.Release();
+            decalTempTexture3_1024?.Release();
             decalTempTexture1_2048?.Release();
             decalTempTexture2_2048?.Release();
+            decalTempTexture3_2048?.Release();
 
             chainLiquids?.Relese();
 

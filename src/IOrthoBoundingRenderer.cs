@@ -1,0 +1,6 @@
+namespace Main.Rendering
+{
+    public interface IOrthoBoundingRenderer
+    {
+    }
+}
