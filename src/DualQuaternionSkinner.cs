@@ -13,6 +13,12 @@ public class DualQuaternionSkinner : MonoBehaviour
     private int onePassSubMeshIndex;
     public int OnePassSubMeshIndex { get { return onePassSubMeshIndex; } }
 
-    public Renderer TargetRenderer { get { return GetComponent<Renderer>(); } }
-    public Material[] SharedMaterials { get { return TargetRenderer.sharedMaterials; } }
+    private Renderer targetRenderer;
+    public Renderer TargetRenderer { get { return targetRenderer; } }
+    public Material[] SharedMaterials { get { return targetRenderer.sharedMaterials; } }
+
+    void Awake()
+    {
+        targetRenderer = GetComponent<Renderer>();
+    }
 }
