@@ -811,9 +811,9 @@ namespace Main.Rendering.LiquidDrops
                             {
 
                                 // Only materials whose _N_F_SSLD flag is above 0.5 get decals.
-                                // subMeshIndex still advances for every material, so it stays
-                                // equal to the material's position in SharedMaterials.
-                                if (sm.GetFloat(Id__N_F_SSLD) > 0.5f)
+                                // subMeshIndex still advances for every slot, empty ones too, so
+                                // it stays equal to the material's position in SharedMaterials.
+                                if (sm != null && sm.GetFloat(Id__N_F_SSLD) > 0.5f)
                                 {
                                     //===========================
                                     // DecalTempTextureに対して
@@ -938,6 +938,13 @@ namespace Main.Rendering.LiquidDrops
             decalTempTexture3_2048?.Release();
 
             chainLiquids?.Relese();
+            reserveDrops?.ReserveBuffer?.Dispose();
+
+            Destroy(generatedMesh);
+            foreach (var decalMesh in decalMeshArray)
+            {
+                Destroy(decalMesh);
+            }
 
             MeshVertexBuffer?.Dispose();
             MeshIndexBuffer?.Dispose();

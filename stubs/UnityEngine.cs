@@ -63,7 +63,16 @@ namespace UnityEngine
         public void SetActive(bool value) { activeSelf = value; }
     }
 
-    public class Component
+    /// <summary>The base of the engine's objects. Destroy frees what an object holds.</summary>
+    public class Object
+    {
+        public static void Destroy(Object obj) { obj?.Free(); }
+
+        /// <summary>Stand-in only: what Destroy frees.</summary>
+        internal virtual void Free() { }
+    }
+
+    public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
@@ -310,10 +319,16 @@ namespace UnityEngine
     public enum MeshTopology { Triangles }
 
     /// <summary>Keeps its vertices and indices in the GraphicsBuffers that GetVertexBuffer and GetIndexBuffer return.</summary>
-    public class Mesh
+    public class Mesh : Object
     {
         GraphicsBuffer vertexBuffer;
         GraphicsBuffer indexBuffer;
+
+        internal override void Free()
+        {
+            vertexBuffer?.Dispose();
+            indexBuffer?.Dispose();
+        }
 
         public GraphicsBuffer.Target vertexBufferTarget = GraphicsBuffer.Target.Vertex;
         public GraphicsBuffer.Target indexBufferTarget = GraphicsBuffer.Target.Index;

@@ -187,6 +187,9 @@ namespace LiquidDropsTests
         public void Decals_PrintEachMaterialWithSsldOn_ThroughTheTempsOfItsTextureSize()
         {
             var scene = Scene.Load();
+            // An empty slot gets no decal but still counts a sub-mesh position.
+            var bodyRenderer = scene.Body.GetComponent<Renderer>();
+            bodyRenderer.sharedMaterials = bodyRenderer.sharedMaterials.Prepend(null).ToArray();
             var temps = TempTextures(scene.LiquidDrops);
             for (int i = 0; i < temps.Length; i++)
             {
@@ -202,7 +205,7 @@ namespace LiquidDropsTests
                 "SetGlobalBuffer(Decal_ParticleDataBuffer, ComputeBuffer(512 x 8))",
                 "SetGlobalBuffer(Decal_ParticleCountBuffer, ComputeBuffer(1 x 4))",
                 $"SetViewProjectionMatrices({Matrix4x4.identity}, {Matrix4x4.identity})",
-                "SetGlobalInt(_Decal_SubMeshIndex, 1)",
+                "SetGlobalInt(_Decal_SubMeshIndex, 2)",
                 "SetRenderTarget([Temp2_(1024x1024), Temp3_(1024x1024)], depth of Temp2_(1024x1024))",
                 "ClearRenderTarget(True, True, RGBA(0, 0, 0, 0))",
                 "SetGlobalFloat(_Decal_ProjectionScale, 1.5)",
@@ -216,7 +219,7 @@ namespace LiquidDropsTests
             }, frame.Skip(start).Take(16));
 
             // Body_Skin, Face_Skin, Face_Eye, Prop_Metal: each at its position in its skinner's materials.
-            Assert.Equal(new[] { 1, 0, 1, 0 }, frame.Where(l => l.StartsWith("SetGlobalInt(_Decal_SubMeshIndex")).Select(l => l[^2] - '0'));
+            Assert.Equal(new[] { 2, 0, 1, 0 }, frame.Where(l => l.StartsWith("SetGlobalInt(_Decal_SubMeshIndex")).Select(l => l[^2] - '0'));
             Assert.DoesNotContain(frame, l => l.Contains("Body_Cloth"));
             InOrder(frame,
                 $"DrawMesh(Mesh(32768 vertices, 49152 indices), {Matrix4x4.identity}, LiquidDropsDecal, 0, 0)",
@@ -275,7 +278,7 @@ namespace LiquidDropsTests
             {
                 drops.ParticleWorldPosBuffer, drops.ParticleWorldNormalBuffer, drops.ParticleWorldRadiusBuffer, drops.ParticleRenderingDataBuffer,
                 drops.ParticleRigidDataBuffer, drops.ParticleCollisionBuffer, drops.LiquidDropsCountBuffer, drops.RemainingCountBuffer,
-                drops.MeshVertexBuffer, drops.MeshIndexBuffer, drops.ChainLiquids.RootRadiusBuffer,
+                drops.MeshVertexBuffer, drops.MeshIndexBuffer, drops.ChainLiquids.RootRadiusBuffer, drops.ReserveDrops.ReserveBuffer,
             }, buffer => Assert.False(buffer.IsValid()));
             Assert.All(TempTextures(drops), texture => Assert.False(texture.IsCreated()));
         }
