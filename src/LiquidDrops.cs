@@ -352,7 +352,7 @@ namespace Main.Rendering.LiquidDrops
                 Shader.SetGlobalBuffer(Id_RemainingDropsCountBuffer, RemainingCountBuffer);
                 Shader.SetGlobalBuffer(Id_ReadOnly_RemainingDropsCountBuffer, RemainingCountBuffer);
 
-                RenegerateMeshBuffers(BufferSizeCount, ref generatedMesh, out GraphicsBuffer vertexBuffer, out GraphicsBuffer indexBuffer);
+                RegenerateMeshBuffers(BufferSizeCount, ref generatedMesh, out GraphicsBuffer vertexBuffer, out GraphicsBuffer indexBuffer);
                 MeshVertexBuffer = vertexBuffer;
                 MeshIndexBuffer = indexBuffer;
             }
@@ -388,9 +388,9 @@ namespace Main.Rendering.LiquidDrops
 
         }
 
-        void RenegerateMeshBuffers(int particleCount, ref Mesh mesh, out GraphicsBuffer vertexBuffer, out GraphicsBuffer indexBuffer)
+        void RegenerateMeshBuffers(int particleCount, ref Mesh mesh, out GraphicsBuffer vertexBuffer, out GraphicsBuffer indexBuffer)
         {
-            Debug.Log($"RenegerateMeshBuffers");
+            Debug.Log($"RegenerateMeshBuffers");
 
             // Raw targets are added so that compute shaders can read and write the mesh vertex and
             // index buffers directly through MeshVertexBuffer and MeshIndexBuffer.
@@ -446,7 +446,7 @@ namespace Main.Rendering.LiquidDrops
             vertexBuffer = mesh.GetVertexBuffer(0);
             indexBuffer = mesh.GetIndexBuffer();
 
-            Debug.Log($"RecalcurateMeshBuffers vertexCount : {vertexCount}");
+            Debug.Log($"RegenerateMeshBuffers vertexCount : {vertexCount}");
         }
 
 
@@ -937,7 +937,7 @@ namespace Main.Rendering.LiquidDrops
             decalTempTexture2_2048?.Release();
             decalTempTexture3_2048?.Release();
 
-            chainLiquids?.Relese();
+            chainLiquids?.Release();
             reserveDrops?.ReserveBuffer?.Dispose();
 
             Destroy(generatedMesh);

@@ -52,7 +52,7 @@ namespace Main.Rendering.LiquidDrops
             cmd.DispatchCompute(chainCS, kernel_UpdateChain, (dropsCount + ThreadGroupSize - 1) / ThreadGroupSize, 1, 1);
         }
 
-        public void Relese()
+        public void Release()
         {
             RootRadiusBuffer?.Dispose();
         }
