@@ -297,7 +297,7 @@ namespace Main.Rendering.LiquidDrops
         /// This releases any texture already created in rt and replaces it with a new random-write,
         /// clamped texture of the given size and format.
         /// </summary>
-        internal static void ir(int width, int height, int depth, RenderTextureFormat format, FilterMode filterMode, ref RenderTexture rt)
+        internal static void RecreateRenderTexture(int width, int height, int depth, RenderTextureFormat format, FilterMode filterMode, ref RenderTexture rt)
         {
             if (rt != null)
             {
@@ -362,7 +362,7 @@ namespace Main.Rendering.LiquidDrops
             orthoRenderers.Clear();
             collisionTargets.Clear();
 
-            ReSetComputeBuffers();
+            RecreateDecalTempTextures();
             UpdateDecalBlurWeights();
             chainLiquids.Init(settings);
             reserveDrops.Init();
@@ -372,19 +372,19 @@ namespace Main.Rendering.LiquidDrops
 
         }
 
-        private void ReSetComputeBuffers()
+        private void RecreateDecalTempTextures()
         {
-            Debug.Log($"ReSetComputeBuffers");
+            Debug.Log($"RecreateDecalTempTextures");
 
             // These replace any textures assigned in the inspector with newly created 1024 and
             // 2048 ARGB32 textures.
-            ir(1024, 1024, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture1_1024);
-            ir(1024, 1024, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture2_1024);
-            ir(1024, 1024, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture3_1024);
+            RecreateRenderTexture(1024, 1024, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture1_1024);
+            RecreateRenderTexture(1024, 1024, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture2_1024);
+            RecreateRenderTexture(1024, 1024, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture3_1024);
 
-            ir(2048, 2048, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture1_2048);
-            ir(2048, 2048, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture2_2048);
-            ir(2048, 2048, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture3_2048);
+            RecreateRenderTexture(2048, 2048, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture1_2048);
+            RecreateRenderTexture(2048, 2048, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture2_2048);
+            RecreateRenderTexture(2048, 2048, 0, RenderTextureFormat.ARGB32, FilterMode.Bilinear, ref decalTempTexture3_2048);
 
         }
 
