@@ -685,7 +685,7 @@ namespace Main.Rendering.LiquidDrops
             {
                 foreach (var target in particleSystems)
                 {
-                    if (target.GameobjectRef.activeInHierarchy == false) { continue; }
+                    if (target.GameObjectRef.activeInHierarchy == false) { continue; }
                     target.CheckAndUpdateBuffers(ref cmd, updateData);
                 }
             }
@@ -694,7 +694,7 @@ namespace Main.Rendering.LiquidDrops
             {
                 foreach (var target in particleSystems)
                 {
-                    if (target.GameobjectRef.activeInHierarchy == false) { continue; }
+                    if (target.GameObjectRef.activeInHierarchy == false) { continue; }
                     target.UpdateBuffers_Chain(ref cmd, chainLiquids, updateData);
                 }
             }

@@ -26,7 +26,7 @@ namespace Main.Rendering.LiquidDrops
         [SerializeField]
         private float startSpeed = 1.0f;
 
-        public GameObject GameobjectRef { get { return gameObject; } }
+        public GameObject GameObjectRef { get { return gameObject; } }
 
         static int Id_ParticleSystemId = Shader.PropertyToID("ParticleSystemId");
         static int Id_EmitPositionWS = Shader.PropertyToID("EmitPositionWS");
