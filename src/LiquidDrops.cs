@@ -88,8 +88,8 @@ namespace Main.Rendering.LiquidDrops
 
         private struct DecalMeshVertexData
         {
-            public UnityEngine.Vector3 position;
-            public UnityEngine.Vector2 uv;
+            public Vector3 position;
+            public Vector2 uv;
         }
 
         private struct VertexData
@@ -638,10 +638,7 @@ namespace Main.Rendering.LiquidDrops
 
             var camera = ManagerBase<CameraManager>.Instance.ObjectCamera;
 
-            int screenSpaceGridPixelCount = Main.Manager.ManagerBase<Main.Manager.RenderingManager>.Instance.ScreenSpaceGridPixelCount;
-
-            var camRotation = camera.transform.rotation;
-            var camEulerAngle = camRotation.eulerAngles;
+            int screenSpaceGridPixelCount = ManagerBase<RenderingManager>.Instance.ScreenSpaceGridPixelCount;
 
             if (onGUI_UpdateData)
             {
@@ -664,7 +661,7 @@ namespace Main.Rendering.LiquidDrops
 
             // This is the screen size in grid cells. Integer division drops any partial cell, so
             // 1920 / 16 gives 120. A ScreenSpaceGridPixelCount of 0 would throw here.
-            updateData.ScreenSize = new Vector4((float)(Screen.width / screenSpaceGridPixelCount), (float)(Screen.height / screenSpaceGridPixelCount), 0, 0);
+            updateData.ScreenSize = new Vector2(Screen.width / screenSpaceGridPixelCount, Screen.height / screenSpaceGridPixelCount);
 
             // チェインの初期化系
             {
@@ -874,7 +871,7 @@ namespace Main.Rendering.LiquidDrops
             for (int i = 0; i < decalBlurWeights.Length; i++)
             {
                 // The samples sit at odd offsets 1, 3, 5 and 7.
-                float pos = 1.0f + (float)i * 2.0f;
+                float pos = 1.0f + i * 2.0f;
                 float weight = Mathf.Exp(-0.5f * (pos * pos) / strength);
                 decalBlurWeights[i] = weight;
 

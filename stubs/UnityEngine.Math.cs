@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
-        public static implicit operator Vector2(Vector4 v) { return new Vector2(v.x, v.y); }
-
         public override string ToString() { return $"({x}, {y}, {z}, {w})"; }
     }
 
@@ -79,22 +77,6 @@ namespace UnityEngine
         {
             var q = System.Numerics.Quaternion.CreateFromYawPitchRoll(y * MathF.PI / 180f, x * MathF.PI / 180f, z * MathF.PI / 180f);
             return new Quaternion(q.X, q.Y, q.Z, q.W);
-        }
-
-        /// <summary>The angles that Euler takes back, each in [0, 360).</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                var m = Matrix4x4.Rotate(this);
-                return new Vector3(Degrees(MathF.Asin(Math.Clamp(-m.m12, -1f, 1f))), Degrees(MathF.Atan2(m.m02, m.m22)), Degrees(MathF.Atan2(m.m10, m.m11)));
-            }
-        }
-
-        static float Degrees(float radians)
-        {
-            var degrees = radians * 180f / MathF.PI;
-            return degrees < 0f ? degrees + 360f : degrees;
         }
     }
 
