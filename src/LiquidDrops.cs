@@ -457,7 +457,7 @@ namespace Main.Rendering.LiquidDrops
             // The entries follow the order of eMaxParticleType: c512 and then c8192.
             // decalMeshArray is sized from that enum, so a new enum value also needs a size added
             // here.
-            var decalHalfSizeArray = new int[] { 512, 8192 };
+            var maxParticleCountArray = new int[] { 512, 8192 };
 
             var vertexInputLayout = new VertexAttributeDescriptor[]
             {
@@ -470,16 +470,16 @@ namespace Main.Rendering.LiquidDrops
                 var mesh = new Mesh();
                 decalMeshArray[j] = mesh;
 
-                var decalHalfSize = decalHalfSizeArray[j];
-                var vertexCount = decalHalfSize * 4;
-                var indexCount = decalHalfSize * 6;
+                var maxParticleCount = maxParticleCountArray[j];
+                var vertexCount = maxParticleCount * 4;
+                var indexCount = maxParticleCount * 6;
 
                 mesh.SetVertexBufferParams(vertexCount, vertexInputLayout);
                 mesh.SetIndexBufferParams(indexCount, IndexFormat.UInt32);
 
                 var indexArray = new int[indexCount];
 
-                for (int i = 0; i < decalHalfSize; i++)
+                for (int i = 0; i < maxParticleCount; i++)
                 {
                     indexArray[i * 6 + 0] = i * 4 + 0; indexArray[i * 6 + 1] = i * 4 + 3; indexArray[i * 6 + 2] = i * 4 + 1;
                     indexArray[i * 6 + 3] = i * 4 + 1; indexArray[i * 6 + 4] = i * 4 + 3; indexArray[i * 6 + 5] = i * 4 + 2;
@@ -490,7 +490,7 @@ namespace Main.Rendering.LiquidDrops
 
                 var vertexArray = new DecalMeshVertexData[vertexCount];
 
-                for (int i = 0; i < decalHalfSize; i++)
+                for (int i = 0; i < maxParticleCount; i++)
                 {
                     vertexArray[i * 4 + 0].position = new Vector3(-0.5f, -0.5f, 1f);
                     vertexArray[i * 4 + 1].position = new Vector3(0.5f, -0.5f, 1f);
